@@ -57,6 +57,24 @@ namespace CommonLog.Tests
         }
 
         [Fact]
+        public void OpenLog_DeletesMonthFoldersAtOrBeforeCycle()
+        {
+            var logDir = Path.Combine(Application.StartupPath, "ApplicationLog");
+            var old = Path.Combine(logDir, DateTime.Now.AddMonths(-12).ToString("yyyyMM"));
+            var lastMonth = Path.Combine(logDir, DateTime.Now.AddMonths(-1).ToString("yyyyMM"));
+            Directory.CreateDirectory(old);
+            File.WriteAllText(Path.Combine(old, "old.log"), "old");
+            Directory.CreateDirectory(lastMonth);
+
+            CLog.OpenLog();
+
+            Assert.False(Directory.Exists(old));
+            Assert.True(Directory.Exists(lastMonth));
+            Assert.Equal(Path.Combine(logDir, DateTime.Now.ToString("yyyyMM"), Application.ProductName + DateTime.Now.ToString("yyyyMMdd") + ".log"), CLog.LogFilePath);
+            Assert.True(File.Exists(CLog.LogFilePath));
+        }
+
+        [Fact]
         public void AddLog_AppendsShiftJisLines()
         {
             var start = Open();

@@ -333,8 +333,8 @@ namespace CommonLog
                 // ログファイルを書き出し先のディレクトリおよび、ファイル名
                 try
                 {
-                    string LogDirPath = Application.StartupPath + @"\ApplicationLog";
-                    string LogSubDirPath = LogDirPath + "\\" + LogFileDate.ToString("yyyyMM");
+                    string LogDirPath = Path.Combine(Application.StartupPath, "ApplicationLog");
+                    string LogSubDirPath = Path.Combine(LogDirPath, LogFileDate.ToString("yyyyMM"));
 
                     try
                     {
@@ -358,7 +358,7 @@ namespace CommonLog
                     {
                     }
 
-                    LogFilePath = LogSubDirPath + @"\" + Application.ProductName + LogFileDate.ToString("yyyyMMdd") + ".log";
+                    LogFilePath = Path.Combine(LogSubDirPath, Application.ProductName + LogFileDate.ToString("yyyyMMdd") + ".log");
 
                     #region 設定ファイルで指定された期日より古いログは削除する
                     // 指定した月次（または）期日より古いログは削除する
