@@ -183,6 +183,20 @@ namespace CommonLog.Tests
         }
 
         [Fact]
+        public void SetLogTextBox_ShowsEachLine()
+        {
+            var start = Open();
+            var tBoxLog = new TextBox { Multiline = true };
+            CLog.SetLogTextBox(tBoxLog);
+
+            CLog.AddLog(enLogLevel.LINFO, "一行目");
+            CLog.AddLog(enLogLevel.LERROR, "二行目");
+            CLog.SetLogTextBox(null);
+
+            Assert.Equal(string.Join("\r\n", LinesSince(start)) + "\r\n", tBoxLog.Text);
+        }
+
+        [Fact]
         public void CloseLog_StopsFileButNotEvent()
         {
             var start = Open();

@@ -299,6 +299,19 @@ namespace CommonLog
                 m_TraceStream.Flush();
             }
 
+            // ログ表示用TextBoxに追加する（UIスレッド以外からはTextBoxのスレッドに任せる）
+            if (m_tBoxLog != null)
+            {
+                if (m_tBoxLog.InvokeRequired)
+                {
+                    m_tBoxLog.BeginInvoke(new Action<string>(m_tBoxLog.AppendText), strLine);
+                }
+                else
+                {
+                    m_tBoxLog.AppendText(strLine);
+                }
+            }
+
             // ログのイベントを発行する
             if (null != LoggerEvent)
             {
