@@ -188,8 +188,10 @@ namespace CommonLog.Tests
             var start = Open();
             var tBoxLog = new TextBox { Multiline = true };
             CLog.SetLogTextBox(tBoxLog);
+            CLog.SetLogOutPutLevel(false);
 
             CLog.AddLog(enLogLevel.LINFO, "一行目");
+            CLog.AddLog(enLogLevel.DLINFO, "表示しない");
             CLog.AddLog(enLogLevel.LERROR, "二行目");
             CLog.SetLogTextBox(null);
 
