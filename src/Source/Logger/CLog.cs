@@ -98,7 +98,7 @@ namespace CommonLog
         {
             int num;
             if (!int.TryParse(
-                System.Configuration.ConfigurationManager.AppSettings["OutputLogLevel"],
+                ConfigurationManager.AppSettings["OutputLogLevel"],
                 out num))
             {
                 OutputLogLevel = enOutLogLevel.USER;
@@ -116,7 +116,7 @@ namespace CommonLog
             }
 
             if (!int.TryParse(
-                System.Configuration.ConfigurationManager.AppSettings["OutputLogDeleteCycle"],
+                ConfigurationManager.AppSettings["OutputLogDeleteCycle"],
                 out num))
             {
                 OutputLogDeleteCycle = 12;
@@ -364,7 +364,7 @@ namespace CommonLog
                     catch (UnauthorizedAccessException)
                     {
                     }
-                    catch (System.IO.IOException)
+                    catch (IOException)
                     {
                     }
                     catch (Exception)
@@ -409,7 +409,7 @@ namespace CommonLog
                     }
 
                     // ログファイル日付が変わるまでのミリ秒数を計算（不実行の間にログファイルの日付が変わることはまずありえないが）
-                    var time = System.DateTime.Now.Date.AddDays(1) - System.DateTime.Now;
+                    var time = DateTime.Now.Date.AddDays(1) - DateTime.Now;
                     // 10秒プラスしたところで実行させる
                     time = time.Add(TimeSpan.FromSeconds(10));
 
