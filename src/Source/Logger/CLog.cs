@@ -201,8 +201,7 @@ namespace CommonLog
         {
             lock (lockobject)
             {
-                string strMsg = Msg;
-                AddLog(string.Empty, Level, strMsg, string.Empty);
+                AddLog(string.Empty, Level, Msg, string.Empty);
             }
         }
 
@@ -377,8 +376,7 @@ namespace CommonLog
                     // 指定した月次（または）期日より古いログは削除する
                     DateTime chkday;
                     string stringCheckDate;
-                    var now = DateTime.Now;
-                    chkday = now.AddMonths(-OutputLogDeleteCycle);
+                    chkday = DateTime.Now.AddMonths(-OutputLogDeleteCycle);
                     // 文字列化
                     stringCheckDate = string.Format("{0}{1:D2}", chkday.Year, chkday.Month);
 
