@@ -96,10 +96,10 @@ namespace CommonLog
         /// </summary>
         private static void SetInitConfigurationParam()
         {
-            int num;
+            int configValue;
             if (!int.TryParse(
                 ConfigurationManager.AppSettings["OutputLogLevel"],
-                out num))
+                out configValue))
             {
                 OutputLogLevel = enOutLogLevel.USER;
             }
@@ -107,7 +107,7 @@ namespace CommonLog
             {
                 try
                 {
-                    OutputLogLevel = (enOutLogLevel)num;
+                    OutputLogLevel = (enOutLogLevel)configValue;
                 }
                 catch
                 {
@@ -117,13 +117,13 @@ namespace CommonLog
 
             if (!int.TryParse(
                 ConfigurationManager.AppSettings["OutputLogDeleteCycle"],
-                out num))
+                out configValue))
             {
                 OutputLogDeleteCycle = 12;
             }
             else
             {
-                OutputLogDeleteCycle = num;
+                OutputLogDeleteCycle = configValue;
             }
         }
 
